@@ -31,6 +31,7 @@ namespace Tests
 		{
 			Assert.Equal("cmd=_s-xclick&hosted_button_id=B&on0=Seed&os0=S&on1=e-Mail&os1=E&business_cs_email=X", new PayPalBuyNow("B", "S", "E", "X").ToString());
 			Assert.Equal("cmd=_s-xclick&hosted_button_id=B&on0=Seed&os0=S&on1=e-Mail&os1=E", new PayPalBuyNow("B", "S", "E", "").ToString());
+			Assert.Equal("cmd=_s-xclick&hosted_button_id=B&on0=Seed&os0=S%2B1&on1=e-Mail&os1=a%26b%3Dc%40x", new PayPalBuyNow("B", "S+1", "a&b=c@x", "").ToString());
 		}
 
 		[Fact]
@@ -40,7 +41,7 @@ namespace Tests
 
 			Assert.Contains("URL: https://www.paypal.com/us/cgi-bin/webscr" + Environment.NewLine, sOutput);
 			Assert.Contains("Headers: Content-Type: application/x-www-form-urlencoded", sOutput);
-			Assert.Contains("PostData: cmd=_s-xclick&hosted_button_id=B&on0=Seed&os0=S?&on1=e-Mail&os1=E&business_cs_email=X" + Environment.NewLine, sOutput);
+			Assert.Contains("PostData: cmd=_s-xclick&hosted_button_id=B&on0=Seed&os0=S%C3%A9&on1=e-Mail&os1=E&business_cs_email=X" + Environment.NewLine, sOutput);
 		}
 
 		[Fact]

@@ -45,6 +45,7 @@ namespace Tests
                 client.Connect("127.0.0.1", iFreePort);
                 Assert.True(errorRaised.WaitOne(5000));
                 Assert.False(client.Connected());
+                Assert.Null(client.Send(Encoding.ASCII.GetBytes("lost"), true));
             }
         }
 

@@ -41,7 +41,7 @@ namespace PayPalHelper
 		{
 			get
 			{
-				return "&hosted_button_id=" + buttonID;
+				return "&hosted_button_id=" + System.Net.WebUtility.UrlEncode(buttonID);
 			}
 			set
 			{
@@ -53,7 +53,7 @@ namespace PayPalHelper
 		{
 			get
 			{
-				return "&on0=Seed&os0=" + seed;
+				return "&on0=Seed&os0=" + System.Net.WebUtility.UrlEncode(seed);
 			}
 			set
 			{
@@ -65,7 +65,7 @@ namespace PayPalHelper
 		{
 			get
 			{
-				return "&on1=e-Mail&os1=" + email;
+				return "&on1=e-Mail&os1=" + System.Net.WebUtility.UrlEncode(email);
 			}
 			set
 			{
@@ -77,7 +77,7 @@ namespace PayPalHelper
 		{
 			get
 			{
-				return "&business_cs_email=" + businessEmail;
+				return "&business_cs_email=" + System.Net.WebUtility.UrlEncode(businessEmail);
 			}
 			set
 			{
@@ -91,8 +91,7 @@ namespace PayPalHelper
 	{
 		string s;
 		// Order matters: the form starts with the command field and each later fragment brings its
-		// own leading "&". Values are appended without URL encoding, so an "&" or "=" inside one
-		// adds or splits fields.
+		// own leading "&". Values are URL-encoded, so an "&" or "=" inside one stays in its field.
 		s = Button + ButtonID + Seed + EMail;
 		// An empty business e-mail leaves that field out entirely rather than posting it blank; a
 		// null one throws here.
@@ -111,10 +110,8 @@ namespace PayPalHelper
 					object Nothing = null;
 					object dUrl = Url;
 					string dParams = ToString();
-					// Line feed is written before carriage return, the reverse of the usual CRLF
-					// header ending.
-					object dHeader = "Content-Type: application/x-www-form-urlencoded" + Convert.ToChar(10) + Convert.ToChar(13);
-					// ASCII encoding turns any non-ASCII character into "?" before posting.
+					object dHeader = "Content-Type: application/x-www-form-urlencoded" + Convert.ToChar(13) + Convert.ToChar(10);
+					// The form is URL-encoded, so it is plain ASCII.
 					object dPost = System.Text.Encoding.ASCII.GetBytes(dParams);
 					// The window stays open after this method returns; it is never closed or
 					// released here.

@@ -61,13 +61,15 @@ namespace TCPSockets
 
         /// <summary>
         /// Returns a new client that shares this socket, so disposing either one closes it for
-        /// both. The constructor may first connect its own socket before it is replaced.
+        /// both. The constructor may first connect its own socket, which is closed as it is replaced.
         /// </summary>
         public SocketClient Accept
         {
             get {
 
                 SocketClient s = new SocketClient(ipAddress, iPort);
+                if (s.socket != null)
+                    s.socket.Close();
                 s.socket = socket;
 
                 return s;
@@ -112,13 +114,16 @@ namespace TCPSockets
                     try
                     {
                         // Shutdown comes before Close so both directions are ended first. Failures
-                        // are reported, not thrown.
+                        // are reported, not thrown, and Close runs either way.
                         socket.Shutdown(SocketShutdown.Both);
-                        socket.Close();
                     }
                     catch (Exception ex)
                     {
                         onError(ex); ;
+                    }
+                    finally
+                    {
+                        socket.Close();
                     }
                 }
             }
@@ -178,8 +183,8 @@ namespace TCPSockets
                 socket.SendTimeout = 2000;
                 socket.ReceiveTimeout = 5000;
 
-                // Only the first resolved address is used, on an InterNetwork stream socket.
-                IPAddress ipAddress = Dns.GetHostEntry(ipAddres).AddressList[0];
+                // Only the first resolved IPv4 address is used, on an InterNetwork stream socket.
+                IPAddress ipAddress = Array.Find(Dns.GetHostEntry(ipAddres).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
                 remoteEP = new IPEndPoint(ipAddress, iPort);
                 Reconnect();
                 
@@ -195,7 +200,7 @@ namespace TCPSockets
         /// </summary>
         private void connect()
         {
-            if (socket.Connected)
+            if (socket != null && socket.Connected)
                 return;
 
             Connect(ipAddress, iPort);
@@ -255,8 +260,15 @@ namespace TCPSockets
         }
         private byte[] sendASync(byte[] bytes)
         {
-            onReturnMessage(string.Format("Sending {0} bytes to server " + socket.RemoteEndPoint.ToString(), bytes.Length)); 
-            socket.BeginSend(bytes, 0, bytes.Length, 0, new AsyncCallback(SendCallback), socket);
+            try
+            {
+                onReturnMessage(string.Format("Sending {0} bytes to server " + socket.RemoteEndPoint.ToString(), bytes.Length)); 
+                socket.BeginSend(bytes, 0, bytes.Length, 0, new AsyncCallback(SendCallback), socket);
+            }
+            catch (Exception ex)
+            {
+                onError(ex );
+            }
             return null;
         }
 
