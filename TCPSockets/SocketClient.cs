@@ -80,15 +80,15 @@ namespace TCPSockets
         /// An empty address skips connecting. Connection failures are reported through OnError
         /// instead of being thrown.
         /// </summary>
-        public SocketClient(string iipAddress, int iiPort)
+        public SocketClient(string sIpAddress, int iPort)
         {
 
             try
             {
-                IpAddress = iipAddress;
-                Port = iiPort;
+                IpAddress = sIpAddress;
+                Port = iPort;
 
-                if (iipAddress != string.Empty)
+                if (sIpAddress != string.Empty)
                 {
                     Connect(IpAddress, Port );
                 }
@@ -157,7 +157,7 @@ namespace TCPSockets
         }
         
 
-        public void Connect( string ipAddres, int iPort)
+        public void Connect( string sIpAddress, int iPort)
         {
             try
             {
@@ -184,7 +184,7 @@ namespace TCPSockets
                 socket.ReceiveTimeout = 5000;
 
                 // Only the first resolved IPv4 address is used, on an InterNetwork stream socket.
-                IPAddress ipAddress = Array.Find(Dns.GetHostEntry(ipAddres).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
+                IPAddress ipAddress = Array.Find(Dns.GetHostEntry(sIpAddress).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
                 remoteEP = new IPEndPoint(ipAddress, iPort);
                 Reconnect();
                 
