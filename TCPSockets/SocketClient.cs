@@ -119,7 +119,7 @@ namespace TCPSockets
                     }
                     catch (Exception ex)
                     {
-                        onError(ex); ;
+                        onError(ex);
                     }
                     finally
                     {
@@ -248,7 +248,7 @@ namespace TCPSockets
                 // Pauses 10 ms (200/20) before and after sending. Returns null on any failure
                 // after reporting it through OnError.
                 Thread.Sleep(iSleepTime/20);
-                socket.Send(bytes, 0, bytes.Length, 0);
+                socket.Send(bytes, 0, bytes.Length, SocketFlags.None);
                 Thread.Sleep(iSleepTime/20);
                 return ReadRespond();
             }
@@ -263,7 +263,7 @@ namespace TCPSockets
             try
             {
                 onReturnMessage(string.Format("Sending {0} bytes to server " + socket.RemoteEndPoint.ToString(), bytes.Length)); 
-                socket.BeginSend(bytes, 0, bytes.Length, 0, new AsyncCallback(SendCallback), socket);
+                socket.BeginSend(bytes, 0, bytes.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
             }
             catch (Exception ex)
             {
@@ -316,7 +316,7 @@ namespace TCPSockets
                 while (socket.Available > 0 )
                 {
                     Thread.Sleep(iSleepTime / 4);
-                    i = socket.Receive(_responseBytes, _responseBytes.Length, 0);
+                    i = socket.Receive(_responseBytes, _responseBytes.Length, SocketFlags.None);
                     if (i>0)
                     {
                         // A read shorter than 8192 bytes shrinks the buffer to exactly the bytes
@@ -413,7 +413,7 @@ namespace TCPSockets
                 state.workSocket = socket;
 
                 // Begin receiving the data from the remote device.
-                socket.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(receiveCallback), state);
+                socket.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(receiveCallback), state);
             }
             catch (Exception ex)
             {
@@ -465,10 +465,8 @@ namespace TCPSockets
                         value.CopyTo(tarray, len);
                         responseBytes = tarray;
                     }
-                    catch (Exception ex)
-                    {
-                        string s = ex.Message;
-                    }
+                    catch
+                    { }
                 }
             }
         }
@@ -501,10 +499,10 @@ namespace TCPSockets
                         }
                         else
                         {
-                            state.ResponseBytes = (state.buffer);
+                            state.ResponseBytes = state.buffer;
 
                             //  Get the rest of the data.
-                            client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(receiveCallback), state);
+                            client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(receiveCallback), state);
                         }
                     }
                     catch (Exception ex)
