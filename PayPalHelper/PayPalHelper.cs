@@ -88,44 +88,44 @@ namespace PayPalHelper
 	
 		#region public methods
 		public override string ToString()
-	{
-		string s;
-		// Order matters: the form starts with the command field and each later fragment brings its
-		// own leading "&". Values are URL-encoded, so an "&" or "=" inside one stays in its field.
-		s = Button + ButtonID + Seed + EMail;
-		// An empty business e-mail leaves that field out entirely rather than posting it blank; a
-		// null one throws here.
-		if (businessEmail.Length > 0)
 		{
-			s += BusinessEmail;
-		}
-		return s;
-	}
-
-			public void SendPayment()
+			string s;
+			// Order matters: the form starts with the command field and each later fragment brings its
+			// own leading "&". Values are URL-encoded, so an "&" or "=" inside one stays in its field.
+			s = Button + ButtonID + Seed + EMail;
+			// An empty business e-mail leaves that field out entirely rather than posting it blank; a
+			// null one throws here.
+			if (businessEmail.Length > 0)
 			{
-				InternetExplorer dIE = null;
-				try
-				{
-					object Nothing = null;
-					object dUrl = Url;
-					string dParams = ToString();
-					object dHeader = "Content-Type: application/x-www-form-urlencoded" + Convert.ToChar(13) + Convert.ToChar(10);
-					// The form is URL-encoded, so it is plain ASCII.
-					object dPost = System.Text.Encoding.ASCII.GetBytes(dParams);
-					// The window stays open after this method returns; it is never closed or
-					// released here.
-					dIE = new InternetExplorer();
-					dIE.Visible = true;
-					dIE.Navigate2(ref dUrl, ref Nothing, ref Nothing, ref dPost, ref dHeader);
-				}
-				catch (Exception exc)
-				{
-					// Failures are only written to the console, so the caller cannot tell the
-					// payment page never opened.
-					Console.WriteLine(exc.Message);
-				}
+				s += BusinessEmail;
 			}
+			return s;
+		}
+
+		public void SendPayment()
+		{
+			InternetExplorer dIE = null;
+			try
+			{
+				object Nothing = null;
+				object dUrl = Url;
+				string dParams = ToString();
+				object dHeader = "Content-Type: application/x-www-form-urlencoded" + Convert.ToChar(13) + Convert.ToChar(10);
+				// The form is URL-encoded, so it is plain ASCII.
+				object dPost = System.Text.Encoding.ASCII.GetBytes(dParams);
+				// The window stays open after this method returns; it is never closed or
+				// released here.
+				dIE = new InternetExplorer();
+				dIE.Visible = true;
+				dIE.Navigate2(ref dUrl, ref Nothing, ref Nothing, ref dPost, ref dHeader);
+			}
+			catch (Exception exc)
+			{
+				// Failures are only written to the console, so the caller cannot tell the
+				// payment page never opened.
+				Console.WriteLine(exc.Message);
+			}
+		}
 
 		/// <summary>
 		/// Joins name=value pairs with "&amp;", e.g. {a,1},{b,2} gives "a=1&amp;b=2"; an empty
